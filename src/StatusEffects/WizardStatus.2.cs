@@ -1,0 +1,304 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace StatusEffects
+{
+    /// <summary>
+    /// One row per status for a single read. Order is the enum's numeric value, so the enum
+    /// declaration order is the display order.
+    /// </summary>
+    internal sealed class StatusView
+    {
+        public StatusKind Kind;
+        public float Fill;
+        public string Value;
+        public string Stat;
+        /// <summary>Immunity/building states draw dimmed.</summary>
+        public bool Dim;
+
+        public int Order => (int)Kind;
+    }
+
+    /// <summary>Timed-status readout from the local wizard's effect handlers.</summary>
+    internal static partial class WizardStatus
+    {
+        /// <summary>Longest remaining time seen per status; the ring fill is
+        /// remaining / longest seen.</summary>
+        private static readonly Dictionary<StatusKind, float> LongestLeft = new Dictionary<StatusKind, float>();
+
+
+        /// <summary>
+        /// The local player's motor, cached between reads. _nextSearch throttles the lookup in
+        /// unscaled time.
+        /// </summary>
+        private static PlayerMotor _motor;
+        private static float _nextSearch;
+
+        internal static PlayerMotor Motor => _motor;
+
+        /// <summary>
+        /// _nextSearch is not cleared, so a new search can still wait up to 1 s.
+        /// </summary>
+        internal static void Reset()
+        {
+            _motor = null;
+            LongestLeft.Clear();
+        }
+
+        /// <summary>
+        /// Returns an empty list while no owned motor is found. Handler timestamps are compared
+        /// against scaled Time.time.
+        /// </summary>
+        internal static List<StatusView> Read()
+        {
+            var list = new List<StatusView>();
+            if (!FindLocalWizard())
+            {
+                return list;
+            }
+
+            var wizard = _motor.transform.root;
+            // Searches from the root and includes inactive children, so handlers on disabled
+            // objects are still read.
+            var combined = wizard.GetComponentInChildren<ElementEffectHandlers>(true);
+            var playerHealth = wizard.GetComponentInChildren<PlayerHealthContainer>(true);
+            float now = Time.time;
+            // Statuses listed this frame; LongestLeft is trimmed to these so a new
+            // application re-baselines instead of inheriting a stale longest.
+            var current = new HashSet<StatusKind>();
+
+            var ice = combined?.iceEffectHandler;
+            // Currently frozen vs. recovering and immune.
+            var freezeHandler = _motor.freezeStateHandler;
+            // Either freeze signal qualifies, but only with an ice handler present to supply the
+            // end time. Immunity is shown only when not frozen.
+            if (((freezeHandler != null && freezeHandler.IsFrozen)
+                 || (ice != null && ice.isApplyingFreeze)) && ice != null)
+            {
+                float left = Mathf.Max(0f, ice.endFreezeTime - now);
+                Add(list, current, StatusKind.Frozen, left,
+                    $"{left:0.0}s", "Can't move");
+            }
+            else if (ice != null && TryFreezeAgainTime(ice, out float immuneTill) && immuneTill > now)
+            {
+                float left = immuneTill - now;
+                Add(list, current, StatusKind.FreezeImmune, left,
+                    "Immune", "Can't be frozen", true);
+            }
+
+            // The motor's own dark handler takes precedence over the combined one.
+            var dark = _motor.darkEffectHandler ?? combined?.darkEffectHandler;
+            if (dark != null)
+            {
+                var calc = dark.calculator;
+                if (dark.CorruptionState == CorruptionState.Active)
+                {
+                    // Example: a 5 s maximum that started 2 s ago shows "3.0s".
+                    float left = Mathf.Max(0f, dark.maxCorruptionDuration - (now - dark.corruptionStartTime));
+                    Add(list, current, StatusKind.Corrupted, left,
+                        $"{left:0.0}s", "Controls reversed");
+                }
+                else if (calc != null && calc.CorruptionValue > 0.005f)
+                {
+                    float fill = Mathf.Clamp01(calc.CorruptionValue);
+                    AddMeter(list, current, StatusKind.CorruptionBuilding, fill,
+                        $"{fill * 100f:0}%", "Corruption building");
+                }
+            }
+
+            if (ice != null && ice.isSlowedDown && ice.chillFactor > 0.001f)
+            {
+                float left = Mathf.Max(0f, ice.endSlowTime - now);
+                float percent = ice.chillFactor * 100f;
+                Add(list, current, StatusKind.Chilled, left,
+                    $"{percent:0}%", $"\u2212{percent:0}% move speed");
+            }
+
+            var acid = combined?.acidEffectHandler;
+            if (acid != null && acid.isPoisoning)
+            {
+                // Shows the acid damage-resistance modifier; falls back to the
+                // time left when there is none or the lookup fails.
+                float resistance = 0f;
+                try
+                {
+                    if (playerHealth != null)
+                    {
+                        // The modifier is negated. Only a positive result is shown, so -0.25
+                        // displays "−25%".
+                        resistance = -playerHealth.GetDamageResistanceModifier("AcidEffectHandler");
+                    }
+                }
+                catch
+                {
+                }
+
+                float left = Mathf.Max(0f, acid.poisonDuration);
+                string value = resistance > 0.001f ? $"\u2212{resistance * 100f:0}%" : $"{left:0.0}s";
+                Add(list, current, StatusKind.Poisoned, left,
+                    value, "Damage resistance");
+            }
+
+            var fire = combined?.fireEffectHandler;
+
+            // Remaining burn time is the pending ticks plus what's left in the
+            // current tick.
+            float burnLeft = 0f;
+            // All three stay zero unless a healing-burn or heal-over-time schedule fills them.
+            float burnPerTick = 0f;
+            int burnTicks = 0;
+            if (fire != null && fire.numberOfTicks > 0)
+            {
+                // The period is floored at 0.05 s to guard against a zero or negative interval.
+                // Example: 4 ticks, 0.5 s period, next tick in 0.2 s gives 3 × 0.5 + 0.2 = 1.7 s.
+                float period = Mathf.Max(0.05f, fire.secondsBetweenTicks);
+                float left = (fire.numberOfTicks - 1) * period + Mathf.Clamp(fire.nextTickTime - now, 0f, period);
+                var burnInfo = fire.damageInfo?.TryCast<PlayerDamageInfo>();
+                // A healing burn adds no Burning row; it only becomes a candidate for the Healing
+                // row.
+                if (burnInfo != null && burnInfo.WillHealBecauseOfVariant)
+                {
+                    // Healing variant: the same ticks heal instead.
+                    float healingMultiplier = burnInfo.TryCast<PlayerSpellDamageInfo>()?.HealingMultiplier ?? 1f;
+                    burnLeft = left;
+                    burnTicks = fire.numberOfTicks;
+                    // A multiplier at or below 0.001 counts as 1. Example: 10 per tick × 1.5 reads
+                    // "+15".
+                    burnPerTick = fire.damagePerTick * (healingMultiplier > 0.001f ? healingMultiplier : 1f);
+                }
+                else
+                {
+                    Add(list, current, StatusKind.Burning, left,
+                        $"\u00d7{fire.numberOfTicks}", $"\u2212{fire.damagePerTick:0} health per tick");
+                }
+            }
+
+            // Heal over time (pickup or healing burn): the longest pending schedule
+            // wins the single Healing row.
+            try
+            {
+                var hot = wizard.GetComponentInChildren<HealthPickupsHealOverTime>(true);
+                var ticks = hot?.healingTicks;
+                if (ticks != null && ticks.Count > 0)
+                {
+                    float period = Mathf.Max(0.05f, hot.tickInterval);
+                    // Example: 3 queued ticks, 1 s interval, last heal 0.4 s ago gives 2 × 1 + 0.6
+                    // = 2.6 s.
+                    float left = (ticks.Count - 1) * period
+                                 + Mathf.Clamp(period - (now - hot.lastHealingTime), 0f, period);
+                    // Only a strictly longer schedule replaces the burn values; a tie keeps the
+                    // burn.
+                    if (left > burnLeft)
+                    {
+                        burnLeft = left;
+                        burnTicks = ticks.Count;
+                        burnPerTick = ticks.Peek()?.HealingPerTick ?? 0f;
+                    }
+                }
+            }
+            catch
+            {
+            }
+
+            if (burnTicks > 0)
+            {
+                Add(list, current, StatusKind.Healing, burnLeft,
+                    $"+{burnPerTick:0}", $"+{burnPerTick:0} health per tick");
+            }
+
+            // Drop state for statuses that cleared so they reappear fresh.
+            var ended = new List<StatusKind>();
+            // Keys are collected first because removing entries while enumerating the dictionary
+            // throws.
+            foreach (var kind in LongestLeft.Keys)
+            {
+                if (!current.Contains(kind))
+                {
+                    ended.Add(kind);
+                }
+            }
+
+            foreach (var kind in ended)
+            {
+                LongestLeft.Remove(kind);
+            }
+
+            // Stable presentation order so rows don't jump between ticks.
+            list.Sort((a, b) => a.Order.CompareTo(b.Order));
+            return list;
+        }
+
+        private static void Add(List<StatusView> list, HashSet<StatusKind> seen, StatusKind kind,
+                                float left, string value, string stat, bool dim = false)
+        {
+            seen.Add(kind);
+            // Poll timers get no length, so "longest applied this instance" is the
+            // fill basis; it rises when a new longer application is seen.
+            if (!LongestLeft.TryGetValue(kind, out float longest) || left > longest + 0.05f)
+            {
+                longest = left;
+            }
+            LongestLeft[kind] = longest;
+            list.Add(new StatusView
+            {
+                Kind = kind,
+                Fill = longest > 0.01f ? Mathf.Clamp01(left / longest) : 0f,
+                Value = value,
+                Stat = stat,
+                Dim = dim,
+            });
+        }
+
+        /// <summary>
+        /// Meter rows take the fill as given, never touch LongestLeft, and always draw dimmed.
+        /// </summary>
+        private static void AddMeter(List<StatusView> list, HashSet<StatusKind> seen, StatusKind kind,
+                                     float fill, string value, string stat)
+        {
+            seen.Add(kind);
+            list.Add(new StatusView
+            {
+                Kind = kind,
+                Fill = fill,
+                Value = value,
+                Stat = stat,
+                Dim = true,
+            });
+        }
+
+        private static bool FindLocalWizard()
+        {
+            // The cache stays valid only while the native object lives and this client still owns
+            // the motor.
+            if (_motor != null && !_motor.WasCollected && _motor.gameObject != null && _motor.IsOwner)
+            {
+                return true;
+            }
+
+            // The cache is cleared before the throttle check, so reads between searches return no
+            // rows.
+            _motor = null;
+            if (Time.unscaledTime < _nextSearch)
+            {
+                return false;
+            }
+
+            _nextSearch = Time.unscaledTime + 1f;
+            // FindObjectsOfType skips inactive objects. The first owned motor wins, and a new
+            // motor drops all fill baselines.
+            foreach (var motor in Object.FindObjectsOfType<PlayerMotor>())
+            {
+                if (motor != null && motor.IsOwner)
+                {
+                    _motor = motor;
+                    LongestLeft.Clear();
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        private static int _freezeAgainOffset = -1;
+    }
+}
