@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
+using BaseUnityPlugin = BepInEx.Unity.IL2CPP.BasePlugin;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Injection;
 using MelonLoader.Preferences;

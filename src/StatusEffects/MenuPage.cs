@@ -38,6 +38,28 @@ internal static class MenuPage
                 .Entry(StatusEffectsMod.WizardSpacing, () => Indent + "Spacing");
     }
 
+    // Icon sprites by name, kept so they are found after the icon resource is gone.
+    static readonly System.Collections.Generic.Dictionary<string, Sprite> Icons = new();
+
+    // Keeps at hand the sprites whose names IconNames holds.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static void RecordIcons()
+    {
+        var names = new System.Collections.Generic.HashSet<string>(Ui.SavedIconNames().Values);
+        foreach (var s in Resources.FindObjectsOfTypeAll<Sprite>())
+            if (s != null && names.Contains(s.name)) Icons[s.name] = s;
+    }
+
+    // The kept or loaded sprite of that name, or null.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static Sprite Sprite(string name)
+    {
+        if (Icons.TryGetValue(name, out var kept) && kept != null) return kept;
+        foreach (var s in Resources.FindObjectsOfTypeAll<Sprite>())
+            if (s != null && s.name == name) return Icons[name] = s;
+        return null;
+    }
+
     // ---- Wizard projection --------------------------------------------------
 
     // Stores the projection so the preview can use it later.

@@ -34,6 +34,8 @@ public partial class StatusEffectsMod : MelonMod
     internal static MelonPreferences_Entry<float> SpellsSpacing = null!, WizardSpacing = null!;
 
     internal static MelonPreferences_Entry<string> IconNames = null!;
+    // While on, the sample badges stay up. Forced off at start.
+    internal static MelonPreferences_Entry<bool> Preview = null!;
 
     /// <summary>
     /// True only when the menu assembly was found at start, even if registering its page then
@@ -155,6 +157,9 @@ public partial class StatusEffectsMod : MelonMod
         WizardSpacing = cat.CreateEntry("AboveWizardSpacing", 6f, "Wizard Badges Spacing",
             "Space between the wizard badges", false, false, new MelonLoader.Preferences.ValueRange<float>(0f, 60f));
         IconNames = cat.CreateEntry("IconNames", "", is_hidden: true);
+        Preview = cat.CreateEntry("Preview", false, "Preview Badges",
+            "Show sample badges in both places so you can see your size, height and spacing (turns itself off when the game starts)");
+        Preview.Value = false;
 
         // Any change to where or how the badges show brings up the sample badges for a
         // few seconds, so you can see what it did.
@@ -207,7 +212,7 @@ public partial class StatusEffectsMod : MelonMod
         var motor = WizardStatus.Motor;
         // While previewing, the samples stand in for whatever the wizard has, so the
         // badges can be placed before anything happens to you.
-        bool preview = list != null && Time.unscaledTime < _previewUntil;
+        bool preview = list != null && (Preview.Value || Time.unscaledTime < _previewUntil);
         if (preview) list = Samples();
         // Without a motor nothing shows unless previewing; EnsureLayer is only reached when the
         // earlier checks pass.
@@ -350,6 +355,22 @@ public partial class StatusEffectsMod : MelonMod
     {
         // Only changes the active state when it differs, avoiding a SetActive call every frame.
         if (_container != null && _container!.gameObject.activeSelf != shown) _container!.gameObject.SetActive(shown);
+    }
+
+    // Keeps the layer in the HUD, the root canvas of the spell slots, or in an own overlay
+    // canvas while there is no HUD. The layer moves only when its parent must change.
+    private bool EnsureLayer()
+    {
+        var spells = FindSpells();
+        _hudCanvas = spells != null ? spells!.GetComponentInParent<Canvas>()?.rootCanvas : null;
+        if (_hudCanvas == null && _fallbackCanvas == null)
+        {
+            _fallbackCanvas = new GameObject("StatusEffectsCanvas");
+            _fallbackCanvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+        }
+        var parent = _hudCanvas != null ? _hudCanvas!.transform : _fallbackCanvas!.transform;
+        if (_container == null || _container!.parent != parent) MoveLayerInto(parent);
+        return _container != null;
     }
 
     // Puts the layer under the given parent, stretched over all of it, creating it and

@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime;
+using MelonLoader;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -3,48 +3,9 @@ using UnityEngine;
 
 namespace StatusEffects
 {
-    /// <summary>
-    /// One row per status for a single read. Order is the enum's numeric value, so the enum
-    /// declaration order is the display order.
-    /// </summary>
-    internal sealed class StatusView
-    {
-        public StatusKind Kind;
-        public float Fill;
-        public string Value;
-        public string Stat;
-        /// <summary>Immunity/building states draw dimmed.</summary>
-        public bool Dim;
-
-        public int Order => (int)Kind;
-    }
-
     /// <summary>Timed-status readout from the local wizard's effect handlers.</summary>
     internal static partial class WizardStatus
     {
-        /// <summary>Longest remaining time seen per status; the ring fill is
-        /// remaining / longest seen.</summary>
-        private static readonly Dictionary<StatusKind, float> LongestLeft = new Dictionary<StatusKind, float>();
-
-
-        /// <summary>
-        /// The local player's motor, cached between reads. _nextSearch throttles the lookup in
-        /// unscaled time.
-        /// </summary>
-        private static PlayerMotor _motor;
-        private static float _nextSearch;
-
-        internal static PlayerMotor Motor => _motor;
-
-        /// <summary>
-        /// _nextSearch is not cleared, so a new search can still wait up to 1 s.
-        /// </summary>
-        internal static void Reset()
-        {
-            _motor = null;
-            LongestLeft.Clear();
-        }
-
         /// <summary>
         /// Returns an empty list while no owned motor is found. Handler timestamps are compared
         /// against scaled Time.time.
@@ -227,78 +188,5 @@ namespace StatusEffects
             list.Sort((a, b) => a.Order.CompareTo(b.Order));
             return list;
         }
-
-        private static void Add(List<StatusView> list, HashSet<StatusKind> seen, StatusKind kind,
-                                float left, string value, string stat, bool dim = false)
-        {
-            seen.Add(kind);
-            // Poll timers get no length, so "longest applied this instance" is the
-            // fill basis; it rises when a new longer application is seen.
-            if (!LongestLeft.TryGetValue(kind, out float longest) || left > longest + 0.05f)
-            {
-                longest = left;
-            }
-            LongestLeft[kind] = longest;
-            list.Add(new StatusView
-            {
-                Kind = kind,
-                Fill = longest > 0.01f ? Mathf.Clamp01(left / longest) : 0f,
-                Value = value,
-                Stat = stat,
-                Dim = dim,
-            });
-        }
-
-        /// <summary>
-        /// Meter rows take the fill as given, never touch LongestLeft, and always draw dimmed.
-        /// </summary>
-        private static void AddMeter(List<StatusView> list, HashSet<StatusKind> seen, StatusKind kind,
-                                     float fill, string value, string stat)
-        {
-            seen.Add(kind);
-            list.Add(new StatusView
-            {
-                Kind = kind,
-                Fill = fill,
-                Value = value,
-                Stat = stat,
-                Dim = true,
-            });
-        }
-
-        private static bool FindLocalWizard()
-        {
-            // The cache stays valid only while the native object lives and this client still owns
-            // the motor.
-            if (_motor != null && !_motor.WasCollected && _motor.gameObject != null && _motor.IsOwner)
-            {
-                return true;
-            }
-
-            // The cache is cleared before the throttle check, so reads between searches return no
-            // rows.
-            _motor = null;
-            if (Time.unscaledTime < _nextSearch)
-            {
-                return false;
-            }
-
-            _nextSearch = Time.unscaledTime + 1f;
-            // FindObjectsOfType skips inactive objects. The first owned motor wins, and a new
-            // motor drops all fill baselines.
-            foreach (var motor in Object.FindObjectsOfType<PlayerMotor>())
-            {
-                if (motor != null && motor.IsOwner)
-                {
-                    _motor = motor;
-                    LongestLeft.Clear();
-                    return true;
-                }
-            }
-
-            return false;
-        }
-
-        private static int _freezeAgainOffset = -1;
     }
 }

@@ -6,6 +6,8 @@
  * time seen.
  */
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using Il2CppInterop.Runtime;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -13,7 +15,7 @@ namespace StatusEffects
 {
     /// <summary>Finds the local wizard and tracks its effect state. Reset clears everything
     /// cached for the previous wizard.</summary>
-    internal static class WizardStatus
+    internal static partial class WizardStatus
     {
         private static PlayerMotor _motor;
         internal static PlayerMotor Motor => _motor;
@@ -57,6 +59,22 @@ namespace StatusEffects
         }
 
         private static int _freezeAgainOffset = -1;
+
+        /// <summary>Game time until which the wizard can't be frozen again. The ice handler keeps
+        /// it in a field its wrapper doesn't expose, so it is read from the native object at the
+        /// field's offset, looked up once by name. False when the field can't be found.</summary>
+        private static bool TryFreezeAgainTime(IceEffectHandler ice, out float immuneTill)
+        {
+            immuneTill = 0f;
+            if (_freezeAgainOffset < 0)
+            {
+                var field = IL2CPP.GetIl2CppField(Il2CppClassPointerStore<IceEffectHandler>.NativeClassPtr, "freezeAgainTime");
+                if (field == System.IntPtr.Zero) return false;
+                _freezeAgainOffset = (int)IL2CPP.il2cpp_field_get_offset(field);
+            }
+            immuneTill = System.BitConverter.Int32BitsToSingle(Marshal.ReadInt32(ice.Pointer, _freezeAgainOffset));
+            return true;
+        }
 
         private static void AddMeter(List<StatusView> list, HashSet<StatusKind> seen,
                                      StatusKind kind, float fill, string value, string stat)
