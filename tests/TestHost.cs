@@ -24,7 +24,7 @@ public sealed class Run
     public string ConfigFile => Path.Combine(ConfigDir, BepInExPlugin.Plugin.Guid + ".cfg");
     public RectTransform Layer => GameObject("StatusEffectsLayer");
     public static RectTransform GameObject(string name)
-        => Array.Find(UnityEngine.Object.FindObjectsOfType<RectTransform>(), t => t.name == name);
+        => Array.Find(Resources.FindObjectsOfTypeAll<RectTransform>(), t => t.name == name);
 
     /// <summary>A clean scene; the config file gets the given lines under [StatusEffects].</summary>
     public static Run Start(string config = null, bool menu = false, bool load = true, string configDir = null)
