@@ -39,6 +39,9 @@ public class BadgeTests
                              "AboveSpells Burning ×4 \"−12 health per tick\" at (1106, 170)" }, Host.Badges());
         Assert.Equal(1, Count(run, "showing [Chilled,Burning] — above spells: yes, above wizard: no, in HUD 'HUD'"));
         Assert.Equal(run.Scene.Hud.transform, run.Layer.parent);
+        // 29 of the 30 s of the chill are left.
+        var ring = Run.GameObject("Status_Chilled").Find("Ring").Find("RingFill").GetComponent<UnityEngine.UI.Image>();
+        Assert.InRange(ring.fillAmount, .96f, .97f);
     }
 
     [Fact]
