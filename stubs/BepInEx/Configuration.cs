@@ -15,15 +15,12 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             MinValue = minValue;
             MaxValue = maxValue;
@@ -34,8 +31,6 @@ namespace BepInEx.Configuration
 
         public override object Clamp(object value)
             => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
     }
 
     public class ConfigDescription
@@ -44,12 +39,10 @@ namespace BepInEx.Configuration
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class ConfigEntryBase

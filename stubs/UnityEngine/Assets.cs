@@ -14,13 +14,9 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width;
-            this.height = height;
             _pixels = new Color32[width * height];
         }
 
-        public int width { get; }
-        public int height { get; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; }
         public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();

@@ -16,13 +16,12 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Advance(float deltaTime)
         {
             unscaledDeltaTime = deltaTime;
             unscaledTime += deltaTime;
-            time += deltaTime * timeScale;
+            time += deltaTime;
         }
     }
 

@@ -19,8 +19,6 @@ namespace UnityEngine
 
         public Transform parent => _parent;
         public Transform root => _parent is null ? this : _parent.root;
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
         public Transform Find(string name) => Children.Find(c => c.name == name);
         public Vector3 localScale { get; set; } = Vector3.one;
         public virtual Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
