@@ -31,10 +31,9 @@ public sealed class Run
     {
         foreach (var o in Resources.FindObjectsOfTypeAll<UnityEngine.Object>()) UnityEngine.Object.Destroy(o);
         Engine.Frame(61f);
-        Static(typeof(MelonPreferences), "Categories").GetType().GetMethod("Clear").Invoke(Static(typeof(MelonPreferences), "Categories"), null);
-        typeof(MelonCompat).GetField("_lateInit", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-        foreach (var e in new[] { "sceneLoaded", "sceneUnloaded" })
-            typeof(SceneManager).GetField(e, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        ((System.Collections.IDictionary)Static(typeof(MelonPreferences), "Categories").GetValue(null)).Clear();
+        Static(typeof(MelonCompat), "_lateInit").SetValue(null, false);
+        foreach (var e in new[] { "sceneLoaded", "sceneUnloaded" }) Static(typeof(SceneManager), e).SetValue(null, null);
         var run = new Run { ConfigDir = configDir ?? Directory.CreateTempSubdirectory("status-effects-test-").FullName };
         if (config != null) File.WriteAllText(run.ConfigFile, "[StatusEffects]\n" + config + "\n");
         Console.SetOut(run.Log);
@@ -43,7 +42,7 @@ public sealed class Run
         return run;
     }
 
-    private static object Static(Type type, string name) => type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+    private static FieldInfo Static(Type type, string name) => type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
 
     public void Frames(float seconds) => Host.Run(seconds);
 }
