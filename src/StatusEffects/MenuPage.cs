@@ -75,10 +75,10 @@ internal static class MenuPage
         float[] v = StatusEffectsMod.LiveProjection() ?? HudEditor.Measured(ProjectionKey);
         feet = default;
         heights = null;
-        if (v == null || v.Length != 113)
+        if (v == null || v.Length != 2 + StatusEffectsMod.ProjectionCount)
             return false;
         feet = new Vector2(v[0], v[1]);
-        heights = new float[111];
+        heights = new float[StatusEffectsMod.ProjectionCount];
         Array.Copy(v, 2, heights, 0, heights.Length);
         return true;
     }
@@ -91,7 +91,7 @@ internal static class MenuPage
     {
         // A height of 0.55 gives f = 35.5, halfway between slots 35 and 36. Out-of-range heights
         // stick to the first or last slot.
-        float f = Mathf.Clamp((height - -3f) / 0.1f,
+        float f = Mathf.Clamp((height - StatusEffectsMod.ProjectionMin) / StatusEffectsMod.ProjectionStep,
             0f, heights.Length - 1);
         // At the last slot, hi equals lo so the lookup stays in range.
         int lo = Mathf.FloorToInt(f), hi = Mathf.Min(lo + 1, heights.Length - 1);
@@ -107,7 +107,7 @@ internal static class MenuPage
             if (Mathf.Abs(heights[i] - y) < Mathf.Abs(heights[best] - y)) best = i;
         // Rounding to one decimal removes float drift. Slot 35 gives 0.5 rather than a value a
         // hair off.
-        return Mathf.Round((-3f + best * 0.1f) * 10f) / 10f;
+        return Mathf.Round((StatusEffectsMod.ProjectionMin + best * StatusEffectsMod.ProjectionStep) * 10f) / 10f;
     }
 
     // ---- Preview layer ------------------------------------------------------
@@ -148,7 +148,7 @@ internal static class MenuPage
             if (_spellsRow == null) return;
             _spellsRow.Show(StatusEffectsMod.Samples());
             // The preview draws at 1.4 times the size setting, so a size of 1 shows at 1.4.
-            _spellsRow.SetScale(1.4f * StatusEffectsMod.SpellsSize.Value);
+            _spellsRow.SetScale(StatusEffectsMod.BaseScale * StatusEffectsMod.SpellsSize.Value);
             _spellsRow.SetGap(StatusEffectsMod.SpellsSpacing.Value);
             var top = SpellsTop(_spellsRow.Root.parent?.TryCast<RectTransform>());
             // Without a recorded spell bar the row is hidden rather than placed at the layer
@@ -170,10 +170,10 @@ internal static class MenuPage
         SetSize = s => StatusEffectsMod.SpellsSize.Value = s,
         Reset = () =>
         {
-            // DefaultValue comes back boxed, hence the cast. Spacing is left unchanged.
-            StatusEffectsMod.SpellsHeight.Value = (float)StatusEffectsMod.SpellsHeight.DefaultValue;
-            StatusEffectsMod.SpellsOffsetX.Value = (float)StatusEffectsMod.SpellsOffsetX.DefaultValue;
-            StatusEffectsMod.SpellsSize.Value = (float)StatusEffectsMod.SpellsSize.DefaultValue;
+            // Spacing is left unchanged.
+            StatusEffectsMod.SpellsHeight.Value = StatusEffectsMod.SpellsHeight.DefaultValue;
+            StatusEffectsMod.SpellsOffsetX.Value = StatusEffectsMod.SpellsOffsetX.DefaultValue;
+            StatusEffectsMod.SpellsSize.Value = StatusEffectsMod.SpellsSize.DefaultValue;
         },
     };
 
@@ -186,7 +186,7 @@ internal static class MenuPage
         {
             if (_wizardRow == null) return;
             _wizardRow.Show(StatusEffectsMod.Samples());
-            _wizardRow.SetScale(1.4f * StatusEffectsMod.WizardSize.Value);
+            _wizardRow.SetScale(StatusEffectsMod.BaseScale * StatusEffectsMod.WizardSize.Value);
             _wizardRow.SetGap(StatusEffectsMod.WizardSpacing.Value);
             // No projection means no ground to place against, so the row is hidden.
             bool ok = Projection(out var feet, out var heights);
@@ -205,8 +205,8 @@ internal static class MenuPage
         // The sideways position has no setting of its own; it always follows the body.
         Reset = () =>
         {
-            StatusEffectsMod.WizardHeight.Value = (float)StatusEffectsMod.WizardHeight.DefaultValue;
-            StatusEffectsMod.WizardSize.Value = (float)StatusEffectsMod.WizardSize.DefaultValue;
+            StatusEffectsMod.WizardHeight.Value = StatusEffectsMod.WizardHeight.DefaultValue;
+            StatusEffectsMod.WizardSize.Value = StatusEffectsMod.WizardSize.DefaultValue;
         },
     };
 }
