@@ -100,8 +100,8 @@ public partial class StatusEffectsMod : MelonMod
         var canvas = me._container.GetComponentInParent<Canvas>()?.rootCanvas;
         // Overlay canvases convert screen points with a null camera; other modes need the canvas's
         // own world camera.
-        var uiCam = canvas != null && canvas!.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
-        return me.ComputeProjection(cam, motor!.transform.position, uiCam);
+        var uiCam = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
+        return me.ComputeProjection(cam, motor.transform.position, uiCam);
     }
 
     internal static bool HasMenu => _hasMenu;
@@ -151,7 +151,7 @@ public partial class StatusEffectsMod : MelonMod
         // table.
         WizardHeight = cat.CreateEntry("AboveWizardHeight", 3.2f, "Wizard Badges Height",
             "Where the wizard badges float: below the feet (negative), over the wizard, or above it",
-            false, false, new MelonLoader.Preferences.ValueRange<float>(-3f, 8f));
+            false, false, new MelonLoader.Preferences.ValueRange<float>(ProjectionMin, ProjectionMax));
         SpellsSpacing = cat.CreateEntry("AboveSpellsSpacing", 16f, "Spell Bar Badges Spacing",
             "Space between the spell bar badges", false, false, new MelonLoader.Preferences.ValueRange<float>(0f, 80f));
         WizardSpacing = cat.CreateEntry("AboveWizardSpacing", 6f, "Wizard Badges Spacing",
@@ -223,56 +223,56 @@ public partial class StatusEffectsMod : MelonMod
         }
         SetShown(true);
 
-        var canvas = _container!.GetComponentInParent<Canvas>()?.rootCanvas;
-        var uiCam = canvas != null && canvas!.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
+        var canvas = _container.GetComponentInParent<Canvas>()?.rootCanvas;
+        var uiCam = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
         // The projection table is only measured when the menu is present and a HUD canvas was
         // found.
         if (_hasMenu && motor != null && _hudCanvas != null)
             MeasureProjection(motor, uiCam);
 
-        bool first = false;
+        bool spellsShown = false;
         // The row's bottom centre goes to the top middle of the spell slots plus the left/right
         // and up/down settings, all in layer pixels.
         if (spells && TrySpellsTop(out var top) && ToLocal(top, uiCam, out var l))
         {
-            _spellsRow!.Place(l + new Vector2(SpellsOffsetX.Value, SpellsHeight.Value));
-            _spellsRow!.SetScale(BaseScale * SpellsSize.Value);
-            _spellsRow!.SetGap(SpellsSpacing.Value);
-            first = true;
+            _spellsRow.Place(l + new Vector2(SpellsOffsetX.Value, SpellsHeight.Value));
+            _spellsRow.SetScale(BaseScale * SpellsSize.Value);
+            _spellsRow.SetGap(SpellsSpacing.Value);
+            spellsShown = true;
         }
         // A row that can't be placed is hidden and not given the list, so its badges keep their
         // last state.
-        _spellsRow!.SetVisible(first);
-        if (first) _spellsRow!.Show(list);
+        _spellsRow.SetVisible(spellsShown);
+        if (spellsShown) _spellsRow.Show(list);
 
-        bool second = false;
+        bool wizardShown = false;
         if (wizard && motor != null)
         {
             var cam = Camera.main;
             if (cam != null)
             {
                 // Measured up from the feet by the height setting.
-                var s = cam.WorldToScreenPoint(motor!.transform.position + Vector3.up * WizardHeight.Value);
+                var s = cam.WorldToScreenPoint(motor.transform.position + Vector3.up * WizardHeight.Value);
                 // A z of zero or less means the point is behind the camera, so the row is hidden
                 // rather than mirrored onto the screen.
                 if (s.z > 0 && ToLocal(new Vector2(s.x, s.y), uiCam, out var l2))
                 {
-                    _wizardRow!.Place(l2);
-                    _wizardRow!.SetScale(BaseScale * WizardSize.Value);
-                    _wizardRow!.SetGap(WizardSpacing.Value);
-                    second = true;
+                    _wizardRow.Place(l2);
+                    _wizardRow.SetScale(BaseScale * WizardSize.Value);
+                    _wizardRow.SetGap(WizardSpacing.Value);
+                    wizardShown = true;
                 }
             }
         }
-        _wizardRow!.SetVisible(second);
-        if (second) _wizardRow!.Show(list);
+        _wizardRow.SetVisible(wizardShown);
+        if (wizardShown) _wizardRow.Show(list);
 
         // An empty list updates the summary but logs nothing.
-        string sum = string.Join(",", list!.ConvertAll(s => s.Kind.ToString()));
+        string sum = string.Join(",", list.ConvertAll(s => s.Kind.ToString()));
         if (sum != _lastSummary)
         {
             _lastSummary = sum;
-            if (sum.Length > 0) Log.Msg($"showing [{sum}] — above spells: {(first ? "yes" : "no")}, above wizard: {(second ? "yes" : "no")}, in {(_hudCanvas != null ? "HUD '" + _hudCanvas!.name + "'" : "own canvas")}");
+            if (sum.Length > 0) Log.Msg($"showing [{sum}] — above spells: {(spellsShown ? "yes" : "no")}, above wizard: {(wizardShown ? "yes" : "no")}, in {(_hudCanvas != null ? "HUD '" + _hudCanvas.name + "'" : "own canvas")}");
         }
     }
 
@@ -293,7 +293,7 @@ public partial class StatusEffectsMod : MelonMod
         if (motor.Pointer == _measuredFor) return;
         var cam = Camera.main; if (cam == null) return;
         var feet = motor.transform.position;
-        var camPos = cam!.transform.position;
+        var camPos = cam.transform.position;
         // The first call for a new motor only starts the eight-second wait and records where the
         // feet and camera are.
         if (_measureAfter <= 0)
@@ -346,7 +346,7 @@ public partial class StatusEffectsMod : MelonMod
     private bool Project(Camera cam, Vector3 world, Camera? uiCam, out Vector2 local)
     {
         local = default;
-        var s = cam!.WorldToScreenPoint(world);
+        var s = cam.WorldToScreenPoint(world);
         // False when the point is behind the camera or the conversion into the layer fails.
         return s.z > 0 && ToLocal(new Vector2(s.x, s.y), uiCam, out local);
     }
@@ -354,7 +354,7 @@ public partial class StatusEffectsMod : MelonMod
     private void SetShown(bool shown)
     {
         // Only changes the active state when it differs, avoiding a SetActive call every frame.
-        if (_container != null && _container!.gameObject.activeSelf != shown) _container!.gameObject.SetActive(shown);
+        if (_container != null && _container.gameObject.activeSelf != shown) _container.gameObject.SetActive(shown);
     }
 
     // Keeps the layer in the HUD, the root canvas of the spell slots, or in an own overlay
@@ -362,14 +362,14 @@ public partial class StatusEffectsMod : MelonMod
     private bool EnsureLayer()
     {
         var spells = FindSpells();
-        _hudCanvas = spells != null ? spells!.GetComponentInParent<Canvas>()?.rootCanvas : null;
+        _hudCanvas = spells != null ? spells.GetComponentInParent<Canvas>()?.rootCanvas : null;
         if (_hudCanvas == null && _fallbackCanvas == null)
         {
             _fallbackCanvas = new GameObject("StatusEffectsCanvas");
             _fallbackCanvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
         }
-        var parent = _hudCanvas != null ? _hudCanvas!.transform : _fallbackCanvas!.transform;
-        if (_container == null || _container!.parent != parent) MoveLayerInto(parent);
+        var parent = _hudCanvas != null ? _hudCanvas.transform : _fallbackCanvas.transform;
+        if (_container == null || _container.parent != parent) MoveLayerInto(parent);
         return _container != null;
     }
 
@@ -381,10 +381,10 @@ public partial class StatusEffectsMod : MelonMod
         if (_container == null)
         {
             _container = Ui.Rect("StatusEffectsLayer", parent);
-            _spellsRow = new StatusRow("AboveSpells", _container!, true);
-            _wizardRow = new StatusRow("AboveWizard", _container!, false);
+            _spellsRow = new StatusRow("AboveSpells", _container, true);
+            _wizardRow = new StatusRow("AboveWizard", _container, false);
         }
-        else _container!.SetParent(parent, false);
+        else _container.SetParent(parent, false);
         _container.anchorMin = Vector2.zero;
         _container.anchorMax = Vector2.one;
         _container.pivot = new Vector2(.5f, .5f);
@@ -398,7 +398,7 @@ public partial class StatusEffectsMod : MelonMod
     /// Gives a point relative to the layer's centre, which is the anchor both rows are placed from.
     /// </summary>
     private bool ToLocal(Vector2 screen, Camera? uiCam, out Vector2 local)
-        => RectTransformUtility.ScreenPointToLocalPointInRectangle(_container!, screen, uiCam, out local);
+        => RectTransformUtility.ScreenPointToLocalPointInRectangle(_container, screen, uiCam, out local);
 
     // --- spell slots ----------------------------------------------------------------
 
@@ -428,15 +428,15 @@ public partial class StatusEffectsMod : MelonMod
         if (display == null) return false;
         // The active layout's rectangle is used when it is showing; otherwise the display's own
         // rectangle.
-        RectTransform? row = display!.activeLayout != null && display.activeLayout!.isActiveAndEnabled
-            ? display.activeLayout!.GetComponent<RectTransform>()
+        RectTransform? row = display.activeLayout != null && display.activeLayout.isActiveAndEnabled
+            ? display.activeLayout.GetComponent<RectTransform>()
             : display.GetComponent<RectTransform>();
         if (row == null) return false;
-        var rowCanvas = row!.GetComponentInParent<Canvas>()?.rootCanvas;
+        var rowCanvas = row.GetComponentInParent<Canvas>()?.rootCanvas;
         // Same rule as for the layer: overlay canvases use a null camera.
-        var rowCam = rowCanvas != null && rowCanvas!.renderMode != RenderMode.ScreenSpaceOverlay ? rowCanvas.worldCamera : null;
+        var rowCam = rowCanvas != null && rowCanvas.renderMode != RenderMode.ScreenSpaceOverlay ? rowCanvas.worldCamera : null;
         var corners = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(4);
-        row!.GetWorldCorners(corners);
+        row.GetWorldCorners(corners);
         // corners: bottom-left, top-left, top-right, bottom-right in world space — straight
         // up the middle of the panel, left edge plus right edge halved.
         var tl = RectTransformUtility.WorldToScreenPoint(rowCam, corners[1]);
