@@ -62,7 +62,7 @@ public abstract class MelonBase
                 if (p?.Metadata != null &&
                     string.Equals(p.Metadata.Name, name, StringComparison.OrdinalIgnoreCase) &&
                     p.Instance != null)
-                    return (object)p;
+                    return p;
         }
         catch { }
         return null;

@@ -343,7 +343,7 @@ namespace StatusEffects
                     var element = ElementFor(kind);
                     // Frozen and FreezeImmune both map to RadiantIce and use IceDoubleDamageColor;
                     // kinds that map to Dark use DarkDamageColor.
-                    var rgb = element == ElementType.Fire
+                    var c = element == ElementType.Fire
                                 ? _theme.FireDamageColor
                                 : element == ElementType.Acid
                                     ? _theme.AcidDamageColor
@@ -352,7 +352,6 @@ namespace StatusEffects
                                         : element == ElementType.RadiantIce
                                             ? _theme.IceDoubleDamageColor
                                             : _theme.DarkDamageColor;
-                    var c = rgb;
                     if (c.a > 0.01f) return new Color(c.r, c.g, c.b, 1f);  // drop alpha
                 }
             }
@@ -360,8 +359,7 @@ namespace StatusEffects
 
             // Reached when there is no theme, the theme colour is nearly transparent, or a lookup
             // threw. Healing gets here only through an exception, and then takes the Dark colour.
-            var fallbackElement = ElementFor(kind);
-            switch (fallbackElement)
+            switch (ElementFor(kind))
             {
                 case ElementType.Fire: return new Color(1.00f, 0.50f, 0.20f);
                 case ElementType.Acid: return new Color(0.55f, 0.90f, 0.25f);

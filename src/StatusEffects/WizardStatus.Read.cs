@@ -104,10 +104,10 @@ namespace StatusEffects
 
             // Remaining burn time is the pending ticks plus what's left in the
             // current tick.
-            float burnLeft = 0f;
+            float healLeft = 0f;
             // All three stay zero unless a healing-burn or heal-over-time schedule fills them.
-            float burnPerTick = 0f;
-            int burnTicks = 0;
+            float healPerTick = 0f;
+            int healTicks = 0;
             if (fire != null && fire.numberOfTicks > 0)
             {
                 // The period is floored at 0.05 s to guard against a zero or negative interval.
@@ -121,11 +121,11 @@ namespace StatusEffects
                 {
                     // Healing variant: the same ticks heal instead.
                     float healingMultiplier = burnInfo.TryCast<PlayerSpellDamageInfo>()?.HealingMultiplier ?? 1f;
-                    burnLeft = left;
-                    burnTicks = fire.numberOfTicks;
+                    healLeft = left;
+                    healTicks = fire.numberOfTicks;
                     // A multiplier at or below 0.001 counts as 1. Example: 10 per tick × 1.5 reads
                     // "+15".
-                    burnPerTick = fire.damagePerTick * (healingMultiplier > 0.001f ? healingMultiplier : 1f);
+                    healPerTick = fire.damagePerTick * (healingMultiplier > 0.001f ? healingMultiplier : 1f);
                 }
                 else
                 {
@@ -149,11 +149,11 @@ namespace StatusEffects
                                  + Mathf.Clamp(period - (now - hot.lastHealingTime), 0f, period);
                     // Only a strictly longer schedule replaces the burn values; a tie keeps the
                     // burn.
-                    if (left > burnLeft)
+                    if (left > healLeft)
                     {
-                        burnLeft = left;
-                        burnTicks = ticks.Count;
-                        burnPerTick = ticks.Peek()?.HealingPerTick ?? 0f;
+                        healLeft = left;
+                        healTicks = ticks.Count;
+                        healPerTick = ticks.Peek()?.HealingPerTick ?? 0f;
                     }
                 }
             }
@@ -161,10 +161,10 @@ namespace StatusEffects
             {
             }
 
-            if (burnTicks > 0)
+            if (healTicks > 0)
             {
-                Add(list, current, StatusKind.Healing, burnLeft,
-                    $"+{burnPerTick:0}", $"+{burnPerTick:0} health per tick");
+                Add(list, current, StatusKind.Healing, healLeft,
+                    $"+{healPerTick:0}", $"+{healPerTick:0} health per tick");
             }
 
             // Drop state for statuses that cleared so they reappear fresh.
